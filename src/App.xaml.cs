@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MetaMBXCompiler.Windows
+{
+    public partial class App : Application
+    {
+    }
+}
