@@ -39,7 +39,7 @@ namespace MetaMBXCompiler.Windows
                 foreach (string f in files) { string rel=Path.GetRelativePath(input,f).Replace('\\','/'); ZipArchiveEntry entry=zip.CreateEntry(rel, CompressionLevel.SmallestSize); entry.LastWriteTime=new DateTimeOffset(1980,1,1,0,0,0,TimeSpan.Zero); using FileStream src=File.OpenRead(f); using Stream dst=entry.Open(); src.CopyTo(dst); }
                 // The integrity hashes cover only the user files. The META-INF entries themselves
                 // are not listed, so package.json can change without breaking verification.
-                string manJson=JsonSerializer.Serialize(new { algorithm="SHA-256", files=hashes }, new JsonSerializerOptions{WriteIndented=true}); WriteEntry(zip,"META-INF/integrity.json",manJson+"\n");
+                string integrityJson=JsonSerializer.Serialize(new { algorithm="SHA-256", files=hashes }, new JsonSerializerOptions{WriteIndented=true}); WriteEntry(zip,"META-INF/integrity.json",integrityJson+"\n");
                 string packJson=JsonSerializer.Serialize(new { format="MBX",format_version=1,compiler="MetaMBX Compiler Windows 1.2.0",builder="WeldaVel",created=DateTimeOffset.UtcNow.ToString("O") }, new JsonSerializerOptions{WriteIndented=true}); WriteEntry(zip,"META-INF/package.json",packJson+"\n");
             }
             // The package is written to a ".tmp" sibling and only moved over the output after the
