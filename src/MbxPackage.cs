@@ -81,7 +81,7 @@ namespace MetaMBXCompiler.Windows
         /// lowercase properties.
         /// </summary>
         static JsonSerializerOptions JsonOpts()=>new JsonSerializerOptions{ PropertyNameCaseInsensitive=true };
-        internal static string Sha256File(string path){using FileStream fs=File.OpenRead(path); byte[] h=SHA256.HashData(fs); return Convert.ToHexString(h).ToLowerInvariant();}
+        internal static string Sha256File(string path){using FileStream fs=File.OpenRead(path); return Convert.ToHexString(SHA256.HashData(fs)).ToLowerInvariant();}
         internal sealed class Manifest
         {
             public int manifest_version{get;set;}
